@@ -47,8 +47,7 @@ namespace FolderShareClient
         {
             try
             {
-                var img = new BitmapImage(new Uri("pack://application:,,,/images/logo.png"));
-                imgLogo.Source = img;
+                imgLogo.Source = new BitmapImage(new Uri("pack://application:,,,/images/logo.png"));
             }
             catch { }
         }
