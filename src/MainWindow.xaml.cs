@@ -248,7 +248,7 @@ namespace FolderShareClient
 
         private void lvServers_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) { OpenSelected(); }
 
-        private void lvServers_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void lvServers_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             bool has = lvServers.SelectedItem != null;
             btnOpen.IsEnabled = has;
